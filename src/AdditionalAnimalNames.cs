@@ -99,12 +99,13 @@ namespace AnimalNamer
                     NameSingle nameSingle = animal.Name as NameSingle;
                     if (nameSingle == null) continue;
 
-                    // Names saved with a trailing newline are rewritten trimmed; the set below
-                    // still receives the old, untrimmed string.
+                    // Names saved with a trailing newline are rewritten trimmed, and the set below
+                    // receives the trimmed name.
                     if (nameSingle.Name.EndsWith(Environment.NewLine))
                     {
                         string trimmedName = nameSingle.Name.TrimEnd();
-                        animal.Name = new NameSingle(trimmedName);
+                        nameSingle = new NameSingle(trimmedName);
+                        animal.Name = nameSingle;
                     }
 
                     // Add name to usedNamesTmp
