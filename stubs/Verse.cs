@@ -16,7 +16,7 @@ namespace Verse
     {
         public static void Message(string text) => Console.WriteLine(text);
         public static void Warning(string text) => Console.WriteLine("Warning: " + text);
-        public static void Error(string text) => Console.WriteLine("Error: " + text);
+        public static void Error(string text) => Console.Error.WriteLine(text);
     }
 
     public static class Rand

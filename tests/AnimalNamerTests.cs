@@ -216,7 +216,6 @@ public class AnimalNamerTests
     {
         GameHost.SettingsFolder = NewFolder();
         var mod = new NameAnimals(Content);
-        NameAnimals.Settings = mod.GetSettings<AnimalNamerSettings>();
         NameAnimals.Settings.BaseNameOnTrainChance = NameAnimals.Settings.BaseUseRimworldNameChance = 7;
         NameAnimals.Settings.EnableSmallNameOnTrainChance = NameAnimals.Settings.EnableDebugLogs = true;
         NameAnimals.Settings.UseAdditionalNames = false;
