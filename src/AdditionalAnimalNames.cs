@@ -112,8 +112,10 @@ namespace AnimalNamer
                     usedNamesTmp.Add(nameSingle.Name);
                 }
 
-                // Error out if there are too many names and it might cause an infinite loop
-                if (usedNamesTmp.Count > 6000)
+                // Error out if there are too many names, or every name of the selected list is in
+                // use, as the loop below would then never end
+                string[] names = pawnGender == Gender.Male ? MasculineNames : pawnGender == Gender.Female ? FeminineNames : Surnames;
+                if (usedNamesTmp.Count > 6000 || names.All(n => usedNamesTmp.Contains(n.TrimEnd())))
                 {
                     Log.Error("Error: AnimalNamer - Too many names in use");
                     return "TooManyNamesInUse";

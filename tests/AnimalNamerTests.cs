@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using AnimalNamer;
 using HarmonyLib;
 using RimWorld;
@@ -128,11 +129,18 @@ public class AnimalNamerTests
     }
 
     [Fact]
-    public void Training_WithMoreThan6000NamesInUseGivesTooManyNamesInUse()
+    public void Training_WithMoreThan6000NamesOrTheWholeListInUseGivesTooManyNamesInUse()
     {
         for (int i = 0; i <= 6000; i++) AddAnimal("name" + i);
         var animal = AddAnimal();
         Train(animal);
+        Assert.Equal("TooManyNamesInUse", animal.Name.ToStringFull);
+
+        // Every masculine name and surname in use: the search for an unused one must not spin forever.
+        PawnsFinder.AllMapsWorldAndTemporary_AliveOrDead.RemoveAll(p => p != trainer);
+        foreach (var name in new[] { "francisco", "léo", "max", "pierre", "dubois", "dupont", "duut", "noir", "smith", "оle" }) AddAnimal(name);
+        animal = AddAnimal();
+        Assert.True(Task.Run(() => Train(animal)).Wait(10000), "naming hangs");
         Assert.Equal("TooManyNamesInUse", animal.Name.ToStringFull);
     }
 
