@@ -87,8 +87,10 @@ namespace AnimalNamer
         /// taming does not also name the animal.
         /// </summary>
         private static bool IsTamingAnimal;
-        public static void TameJobOnThingPostfix(Pawn pawn, Thing t, bool forced = false)
+        public static void TameJobOnThingPostfix(Pawn pawn, Thing t, Job __result, bool forced = false)
         {
+            // A scan that gives no tame job tames nothing.
+            if (__result == null) return;
             DebugLog("An animal is being tamed (source: TameJobOnThingPostfix). Setting IsTamingAnimal to true.");
             IsTamingAnimal = true;
         }
