@@ -120,14 +120,14 @@ namespace AnimalNamer
 
                 // Example: 20 gives 0.2; with the small-chance option it becomes 0.002, making the
                 // slider effectively 0.00 to 1.00 percent.
-                float chanceOfTraining = (Settings?.BaseNameOnTrainChance ?? 0) / 100f;
+                float nameOnTrainChance = (Settings?.BaseNameOnTrainChance ?? 0) / 100f;
                 if (Settings?.EnableSmallNameOnTrainChance ?? false)
                 {
-                    chanceOfTraining = chanceOfTraining / 100f;
+                    nameOnTrainChance = nameOnTrainChance / 100f;
                 }
 
                 // Variance for a chance-based name
-                if (Rand.Value < chanceOfTraining)
+                if (Rand.Value < nameOnTrainChance)
                 {
                     DebugLog("Attempting to name animal.");
 
