@@ -278,19 +278,18 @@ namespace AnimalNamer
                     return;
                 }
 
-                // Find the prefix method to add
-                var typeOfThisMod = typeof(NameAnimals);
+                // Find the patch method to add
                 string typeOfHarmonyTag = isPrefix ? "Prefix" : "Postfix";
-                string prefixFullyQualifiedName = optionalMethodNamePrefix + originalMethodName + typeOfHarmonyTag;
+                string patchMethodName = optionalMethodNamePrefix + originalMethodName + typeOfHarmonyTag;
                 // Example: "Tame" + "JobOnThing" + "Postfix" gives TameJobOnThingPostfix.
-                var patchMethod = typeOfThisMod.GetMethod(prefixFullyQualifiedName);
+                var patchMethod = typeof(NameAnimals).GetMethod(patchMethodName);
                 if (patchMethod == null)
                 {
-                    Log.Error("Error: AnimalNamer.CreateHarmonyMethod - Unable to find harmony method " + prefixFullyQualifiedName + " in AnimalNamer");
+                    Log.Error("Error: AnimalNamer.CreateHarmonyMethod - Unable to find harmony method " + patchMethodName + " in AnimalNamer");
                     return;
                 }
 
-                // Add target method and prefix method with Harmony
+                // Add target method and patch method with Harmony
                 if (isPrefix)
                 {
                     harmony.Patch(original, prefix: new HarmonyLib.HarmonyMethod(patchMethod));
